@@ -1,0 +1,7 @@
+namespace Peltevel.Gov.OBBERIA.EC.Sockets.Common.Readers
+{
+    public abstract class BaseSocketReader
+    {
+        public abstract byte[] ParseRequest(int bytesRead, SocketState state);
+    }
+}

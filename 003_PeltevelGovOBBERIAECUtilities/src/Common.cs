@@ -1,0 +1,20 @@
+namespace Peltevel.Gov.OBBERIA.EC.Utilities{
+    /// <summary>
+    /// Enumeration of Common.
+    /// </summary>
+    public enum Common
+    {
+        /// <summary>
+        /// Connection and message steps, used as category names when logging.
+        /// </summary>
+        Connect,
+        Disconnect,
+        Read,
+        ProcessMessage,
+        Start,
+        Stop,
+        Initialized,
+        ShutDown,
+        Send
+    }
+}
