@@ -15,6 +15,14 @@ namespace Peltevel.Gov.OBBERIA.EC.Utilities{
         Stop,
         Initialized,
         ShutDown,
-        Send
+        Send,
+        /// <summary>
+        /// Titles the socket agents give their log lines.
+        /// </summary>
+        Entry,
+        Exit,
+        Error,
+        Information,
+        Info
     }
 }

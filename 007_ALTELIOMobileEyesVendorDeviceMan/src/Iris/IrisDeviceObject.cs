@@ -17,7 +17,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
     {
         private static readonly ILog log = log4net.LogManager.GetLogger(typeof(IrisDeviceObject));
 
-        private libMobileEyes camera; // Reference to device object
+        private libMobileEyes.Net.libMobileEyes camera; // Reference to device object
         private uint serialNumber;
 
         private Bitmap leftVideo;
@@ -59,7 +59,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
             // initialisation already has a DeviceUri and servers to report to.
             Initialize();
 
-            camera = new libMobileEyes();
+            camera = new libMobileEyes.Net.libMobileEyes();
 
             camera.RME_Initialize();
 
@@ -75,7 +75,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
         {
             lock (connectLock)
             {
-                if (deviceChanged == RME_DeviceChangeEvent.RME_CONNECT)
+                if (deviceChanged == RME_DeviceChangeEvent.DEVICE_INSERTED)
                 {
                     // Save this info in case the camera is unplugged before I can get
                     // the serial number at the end of openCamera().  
@@ -89,7 +89,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
                 else
                 {
                     // Event values other than connect and disconnect are ignored.
-                    if (deviceChanged == RME_DeviceChangeEvent.RME_DISCONNECT)
+                    if (deviceChanged == RME_DeviceChangeEvent.DEVICE_REMOVED)
                     {
                         connected = false;
 
@@ -108,7 +108,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
          * Before attempting any functions on the camera device, the libMobileEyes 
          * framework must be initialized by calling this function.
          *  
-         * @return RME_ERR_NO_ERR on success, error code otherwise.
+         * @return RC_SUCCESS on success, error code otherwise.
          */
         private RME_Error InitializeCamera()
         {
@@ -116,7 +116,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
 
             RME_Error ret = camera.RME_Initialize();
 
-            if (ret != RME_Error.RME_ERR_NO_ERR)
+            if (ret != RME_Error.RC_SUCCESS)
             {
                 log.Error("InitializeCamera - Failed: " + ret);
             }
@@ -192,7 +192,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
         // Tell the device to stop current capture.
         private RME_Error stopCapture()
         {
-            RME_Error error = RME_Error.RME_ERR_NO_ERR;
+            RME_Error error = RME_Error.RC_SUCCESS;
 
             log.Debug("IrisDeviceObject.stopCapture");
 
@@ -202,7 +202,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
             {
                 error = camera.RME_Cancel();
 
-                if (error == RME_Error.RME_ERR_NO_ERR)
+                if (error == RME_Error.RC_SUCCESS)
                     break;
 
                 Thread.Sleep(100);   // To slow down the retries
@@ -213,7 +213,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
 
         /// <summary>
         /// Waits up to 10 seconds for the capture thread. On timeout the thread reference is kept
-        /// and RME_ERR_BAD_STATE is returned, so every later StartCapture keeps refusing until that
+        /// and RC_WRONG_STATE is returned, so every later StartCapture keeps refusing until that
         /// thread ends.
         /// </summary>
         RME_Error JoinThread()
@@ -222,13 +222,13 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
             {
                 if (!workerThread.Join(10000))
                 {
-                    return RME_Error.RME_ERR_BAD_STATE;
+                    return RME_Error.RC_WRONG_STATE;
                 }
                 // Cleared only after a successful join so the next call does not wait on a
                 // finished thread.
                 workerThread = null;
             }
-            return RME_Error.RME_ERR_NO_ERR;
+            return RME_Error.RC_SUCCESS;
         }
 
         /// <summary>
@@ -256,13 +256,13 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
                                 ref rightImage,
                                 ref RightEyeQuality,
                                 99999,
-                                RME_CapturePurpose.RME_Purpose_IrisRecognition,
+                                RME_CapturePurpose.RC_PURPOSE_ENROLL,
                                 (RME_EyeType)whichEye);
 
                 // An eye that failed or was not requested falls back to the centre crop of its
                 // last live frame. Its diameter and focus are zeroed so the record does not carry
                 // stale measurements.
-                if (rightImage.ErrorCode == RME_Error.RME_ERR_NO_ERR)
+                if (rightImage.ErrorCode == RME_Error.RC_SUCCESS)
                 {
                     rightSample = rightImage.Image;
                 }
@@ -274,7 +274,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
                     rightSample = CropImage(rightVideo);
                 }
 
-                if (leftImage.ErrorCode == RME_Error.RME_ERR_NO_ERR)
+                if (leftImage.ErrorCode == RME_Error.RC_SUCCESS)
                 {
                     leftSample = leftImage.Image;
                 }
@@ -511,10 +511,10 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
                     // Frames for any other eye type are dropped.
                     switch (state.WhichEye)
                     {
-                        case RME_EyeType.RME_Right:
+                        case RME_EyeType.RC_RIGHT_EYE:
                             rightVideo = bmp;
                             break;
-                        case RME_EyeType.RME_Left:
+                        case RME_EyeType.RC_LEFT_EYE:
                             leftVideo = bmp;
                             break;
                     }
@@ -547,7 +547,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
             ThreadPool.QueueUserWorkItem(StartSampleSocket);
             _ThreadNotifyingEvent.WaitOne();
 
-            return RME_Error.RME_ERR_NO_ERR;
+            return RME_Error.RC_SUCCESS;
         }
 
         /// <summary>
@@ -563,7 +563,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
 
                 error = camera.RME_GetDeviceInfo(ref DevInfo);
 
-                if (error == RME_Error.RME_ERR_NO_ERR)
+                if (error == RME_Error.RC_SUCCESS)
                 {
                     serialNumber = DevInfo.SerialNumber;
 
@@ -636,10 +636,10 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
             // Models outside the two known ones are reported as hardware revision 0.0.
             switch (deviceInfo.Model)
             {
-                case RME_DevModel.RME_IrisMobile:
+                case RME_DevModel.MODEL_MOBILE_EYES_1:
                     vendorRequest.Arrival.HardwareRev = "1.0";
                     break;
-                case RME_DevModel.RME_IrisMobile2:
+                case RME_DevModel.MODEL_MOBILE_EYES_EXTREME:
                     vendorRequest.Arrival.HardwareRev = "2.0";
                     break;
                 default:
@@ -687,7 +687,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
             // never drive the camera at once.
             log.Debug("IrisDeviceObject.StartCapture");
 
-            if (JoinThread() != RME_Error.RME_ERR_NO_ERR)
+            if (JoinThread() != RME_Error.RC_SUCCESS)
             {
                 throw new Exception("Thread timeout waiting for previous capture to end!  Could be hung!");
             }
@@ -701,7 +701,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
 
             // Both eyes are captured unless the request, or the missing-biometric rule below,
             // narrows it to one.
-            var temp = RME_EyeType.RME_Both;
+            var temp = RME_EyeType.RC_BOTH_EYES;
 
             // With no position given, only the first missing biometric counts. A missing right
             // iris means capture the left only, and a missing left iris means capture the right
@@ -727,13 +727,13 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
 
             if (capturePosition == BiometricPositionType.RightIris)
             {
-                temp = RME_EyeType.RME_Right;
+                temp = RME_EyeType.RC_RIGHT_EYE;
             }
             else
             {
                 if (capturePosition == BiometricPositionType.LeftIris)
                 {
-                    temp = RME_EyeType.RME_Left;
+                    temp = RME_EyeType.RC_LEFT_EYE;
                 }
             }
         
