@@ -73,6 +73,12 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
         // Handler called by device object when it is fully initialized to send the DEVICE_ARRIVAL event
         private void camera_DeviceChangedHandler(RME_DeviceChangeEvent deviceChanged)
         {
+            // The change is handed on to whoever hosts this device object.
+            if (DeviceChangedHandler != null)
+            {
+                DeviceChangedHandler(deviceChanged);
+            }
+
             lock (connectLock)
             {
                 if (deviceChanged == RME_DeviceChangeEvent.DEVICE_INSERTED)
