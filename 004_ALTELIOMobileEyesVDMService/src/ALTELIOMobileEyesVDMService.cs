@@ -153,6 +153,8 @@ namespace ALTELIO.MobileEyes.VDMService
 						}
 						else
 						{
+							// The link is up again: the status no longer says it is connecting.
+							statusChanged("Started");
 							vdmMgr.IrisDevicePoll();
 						}
 					
