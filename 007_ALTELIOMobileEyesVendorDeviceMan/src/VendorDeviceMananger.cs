@@ -118,11 +118,7 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager
             {
                 _IrisDevice.ShutdownDevice();
             }
-            _Connected = false;
-            if (_DeviceManagerAgent.Socket != null)
-            {
-                _DeviceManagerAgent.Disconnect();
-            }
+            CloseLink();
         }
 
         /// <summary>
@@ -184,14 +180,19 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager
         /// </summary>
         private void RaiseLostDMConnection()
         {
+            CloseLink();
+            if (LostDMConnection != null)
+            {
+                LostDMConnection(this, EventArgs.Empty);
+            }
+        }
+
+        private void CloseLink()
+        {
             _Connected = false;
             if (_DeviceManagerAgent.Socket != null)
             {
                 _DeviceManagerAgent.Disconnect();
-            }
-            if (LostDMConnection != null)
-            {
-                LostDMConnection(this, EventArgs.Empty);
             }
         }
     }
