@@ -4,9 +4,11 @@
  *
  * Simulated: a camera that can be plugged and unplugged (with device-change
  * events), its make, model and serial number, and a capture that streams live
- * 752x480 frames of a drawn eye that settles and comes into focus, then returns
- * for each eye asked for a 640x480 iris image, an overlay with the found iris
- * and pupil circles, and quality figures. All images are 8-bit grey BMP files.
+ * 752x480 frames, then returns for each eye asked for a 640x480 iris image, an
+ * overlay and quality figures. Every picture is one plain eye: a dark pupil
+ * disc inside a grey iris disc, fixed and centred, on a light ground; the
+ * overlay marks both circles in white and the quality figures are read off
+ * them. All images are 8-bit grey BMP files.
  *
  * Plug and unplug: when MOBILEEYES_CAMERA_FILE is set, the camera is plugged
  * while the file it names exists (create the file to plug it, delete the file
@@ -17,9 +19,7 @@
  * The C# wrapper imports C++-decorated names from libMobileEyesAutoCapture.dll;
  * libMobileEyesNet.dll.config maps them onto the plain C names below.
  *
- * Build: gcc -shared -fPIC -O2 -Wall -o libMobileEyesAutoCapture.so \
- *            libMobileEyesAutoCapture.c -lpthread
- * (no libm: the few maths helpers needed are written out here.)
+ * Camera.targets builds it with gcc (-lpthread) into libMobileEyesAutoCapture.so.
  */
 #define _POSIX_C_SOURCE 200809L
 #include <errno.h>
@@ -46,6 +46,11 @@ enum { MAKE_ALTELIO = 1, MODEL_MOBILE_EYES_EXTREME = 2 };
 #define FRAME_MS 50
 #define POLL_MS 200
 #define FIRST_POLL_MS 300
+#define IRIS_R 100                              /* the circles of every picture, centred */
+#define PUPIL_R 40
+#define GROUND_GREY 200
+#define IRIS_GREY 120
+#define PUPIL_GREY 20
 
 /* Layouts as the C# wrapper declares them: sequential, Pack = 4, enums as int32. */
 #pragma pack(push, 4)
@@ -113,145 +118,6 @@ static long now_ms(void)
     return ts.tv_sec * 1000L + ts.tv_nsec / 1000000L;
 }
 
-static float clampf(float v, float lo, float hi)
-{
-    return v < lo ? lo : v > hi ? hi : v;
-}
-
-static float sqrt_f(float x)
-{
-    union { float f; uint32_t i; } u = { x };
-    if (x <= 0.0f)
-        return 0.0f;
-    u.i = 0x1fbd1df5 + (u.i >> 1);
-    u.f = 0.5f * (u.f + x / u.f);
-    return 0.5f * (u.f + x / u.f);
-}
-
-static float hash01(int a, int b, int seed)
-{
-    uint32_t h = (uint32_t)a * 374761393u + (uint32_t)b * 668265263u + (uint32_t)seed * 2246822519u;
-    h = (h ^ (h >> 13)) * 1274126177u;
-    return (float)((h ^ (h >> 16)) & 0xffff) / 65535.0f;
-}
-
-/* Smooth value noise in 0..1 (offset keeps the coordinates positive). */
-static float noise(float u, float v, int seed)
-{
-    int i = (int)(u + 1000.0f), j = (int)(v + 1000.0f);
-    float fu = u + 1000.0f - i, fv = v + 1000.0f - j;
-    float a = hash01(i, j, seed), b = hash01(i + 1, j, seed);
-    float c = hash01(i, j + 1, seed), d = hash01(i + 1, j + 1, seed);
-    fu = fu * fu * (3 - 2 * fu);
-    fv = fv * fv * (3 - 2 * fv);
-    return a + (b - a) * fu + (c - a + (a - b - c + d) * fu) * fv;
-}
-
-/* 0 well outside an edge, 1 well inside; blur is the width of the transition. */
-static float edge(float inside, float blur)
-{
-    float t = clampf(inside / blur + 0.5f, 0.0f, 1.0f);
-    return t * t * (3.0f - 2.0f * t);
-}
-
-/* ---- drawing the eye ---- */
-
-typedef struct {
-    int eye;                                    /* EYE_RIGHT or EYE_LEFT: chooses the look */
-    float cx, cy, iris_r;                       /* iris circle */
-    float px, py, pupil_r;                      /* pupil circle */
-    float lid_w, lid_up, lid_down;              /* half-width and heights of the eye opening */
-    float blur;                                 /* edge width in pixels: large = out of focus */
-} Eye;
-
-/* progress runs from near 0 (eye wandering, out of focus) to 1 (settled and sharp). */
-static void setup_eye(Eye *e, int eye, int w, int h, float progress, int frame)
-{
-    float settle = 1.0f - progress;
-    int right = eye == EYE_RIGHT;
-    e->eye = eye;
-    e->cx = w / 2 + (right ? 6 : -8) + 60.0f * settle * (noise(frame * 0.4f, 0, 5) - 0.5f);
-    e->cy = h / 2 + (right ? -4 : 5) + 40.0f * settle * (noise(frame * 0.4f, 3, 6) - 0.5f);
-    e->iris_r = (right ? 104.0f : 98.0f) - 12.0f * settle;
-    e->pupil_r = e->iris_r * (right ? 0.33f : 0.43f);
-    e->px = e->cx + (right ? 3 : -2);
-    e->py = e->cy + (right ? 2 : 1);
-    e->lid_w = 2.4f * e->iris_r;
-    e->lid_up = (right ? 0.9f : 0.95f) * e->iris_r;
-    e->lid_down = 1.12f * e->iris_r;
-    e->blur = 1.5f + 8.5f * settle;
-}
-
-static uint32_t focus_value(const Eye *e)
-{
-    return (uint32_t)(100.0f - 9.0f * (e->blur - 1.0f));
-}
-
-/* How far (in pixels) a point lies inside the almond-shaped eye opening; negative outside. */
-static float opening(const Eye *e, float dx, float dy)
-{
-    float u = dx / e->lid_w, shape = 1.0f - u * u;
-    float beyond = shape < 0.0f ? -shape * e->lid_w : 0.0f;     /* past the eye corners */
-    float top, bottom;
-    shape = shape < 0.0f ? 0.0f : shape;
-    top = -e->lid_up * shape;
-    bottom = e->lid_down * shape;
-    return (dy - top < bottom - dy ? dy - top : bottom - dy) - beyond;
-}
-
-/* Radial fibres (noise around the circle, drifting with the radius), crypts, a collarette. */
-static float iris_texture(const Eye *e, float dx, float dy, float r)
-{
-    int right = e->eye == EYE_RIGHT, seed = right ? 11 : 29;
-    float t = clampf((r - e->pupil_r) / (e->iris_r - e->pupil_r), 0.0f, 1.0f);
-    float k = (right ? 24.0f : 14.0f) / (r + 1.0f), drift = (right ? 1.5f : -2.5f) * t;
-    float fibre = noise(dx * k + drift, dy * k - drift, seed) - 0.5f;
-    float crypts = noise(dx * 0.09f, dy * 0.09f, seed + 1) - 0.5f;
-    float collarette = clampf(1.0f - (t < 0.32f ? 0.32f - t : t - 0.32f) * 9.0f, 0.0f, 1.0f);
-    float detail = 1.0f / (1.0f + 0.2f * (e->blur - 1.0f));
-    float v = (right ? 80.0f : 118.0f) + detail * (70.0f * fibre + 40.0f * crypts);
-    return v + 22.0f * collarette - 30.0f * clampf((t - 0.82f) / 0.18f, 0.0f, 1.0f);
-}
-
-static uint8_t eye_pixel(const Eye *e, int x, int y)
-{
-    float dx = x - e->cx, dy = y - e->cy, r = sqrt_f(dx * dx + dy * dy);
-    float pdx = x - e->px, pdy = y - e->py, pr = sqrt_f(pdx * pdx + pdy * pdy);
-    float hx = pdx + 0.45f * e->pupil_r, hy = pdy + 0.45f * e->pupil_r;
-    float inside = opening(e, dx, dy), v;
-    float skin = 150.0f + 0.04f * y + 8.0f * (hash01(x, y, 7) - 0.5f);
-    if (inside < -e->blur)
-        return (uint8_t)skin;
-    v = 212.0f - 40.0f * (dx / e->lid_w) * (dx / e->lid_w);                  /* sclera */
-    if (r < e->iris_r + e->blur)
-        v += (iris_texture(e, dx, dy, r) - v) * edge(e->iris_r - r, e->blur);
-    v += (16.0f - v) * edge(e->pupil_r - pr, e->blur);                        /* pupil */
-    v += (250.0f - v) * edge(6.0f - sqrt_f(hx * hx + hy * hy), 0.5f + 0.3f * e->blur);
-    v *= 1.0f - 0.35f * edge(5.0f - inside, 4.0f);                           /* lid shadow */
-    v += 4.0f * (hash01(x, y, 3) - 0.5f);
-    return (uint8_t)clampf(skin + (v - skin) * edge(inside, e->blur), 0.0f, 255.0f);
-}
-
-static void render_eye(uint8_t *pix, int w, int h, const Eye *e)
-{
-    int x, y;
-    for (y = 0; y < h; y++)
-        for (x = 0; x < w; x++)
-            pix[y * w + x] = eye_pixel(e, x, y);
-}
-
-static void draw_circle(uint8_t *pix, int w, int h, float cx, float cy, float r)
-{
-    int x, y;
-    for (y = (int)(cy - r - 2); y <= (int)(cy + r + 2); y++) {
-        for (x = (int)(cx - r - 2); x <= (int)(cx + r + 2); x++) {
-            float d2 = (x - cx) * (x - cx) + (y - cy) * (y - cy);
-            if (x >= 0 && y >= 0 && x < w && y < h && d2 >= (r - 1) * (r - 1) && d2 <= (r + 1) * (r + 1))
-                pix[y * w + x] = 255;
-        }
-    }
-}
-
 /* ---- BMP files: 8-bit indexed, grey palette, bottom-up rows padded to 4 bytes ---- */
 
 static uint32_t bmp_size(uint32_t w, uint32_t h)
@@ -268,9 +134,23 @@ static uint8_t *put(uint8_t *p, uint32_t value, uint32_t bytes)
     return p;
 }
 
-static void write_bmp(uint8_t *dst, const uint8_t *pix, uint32_t w, uint32_t h)
+static int on_circle(int d2, int r)
 {
-    uint32_t stride = (w + 3) & ~3u, i;
+    return d2 >= (r - 1) * (r - 1) && d2 <= (r + 1) * (r + 1);
+}
+
+/* The grey at (dx, dy) from the eye's centre; an overlay draws the circles white. */
+static uint8_t eye_pixel(int dx, int dy, int overlay)
+{
+    int d2 = dx * dx + dy * dy;
+    if (overlay && (on_circle(d2, IRIS_R) || on_circle(d2, PUPIL_R)))
+        return 255;
+    return d2 < PUPIL_R * PUPIL_R ? PUPIL_GREY : d2 < IRIS_R * IRIS_R ? IRIS_GREY : GROUND_GREY;
+}
+
+static void write_bmp(uint8_t *dst, uint32_t w, uint32_t h, int overlay)
+{
+    uint32_t stride = (w + 3) & ~3u, i, x;
     const uint32_t header[15][2] = {            /* { value, byte count } */
         { 'B' | 'M' << 8, 2 }, { bmp_size(w, h), 4 }, { 0, 4 }, { 14 + 40 + 256 * 4, 4 },
         { 40, 4 }, { w, 4 }, { h, 4 }, { 1, 2 }, { 8, 2 }, { 0, 4 } /* BI_RGB */,
@@ -280,55 +160,28 @@ static void write_bmp(uint8_t *dst, const uint8_t *pix, uint32_t w, uint32_t h)
     for (i = 0; i < 256; i++)
         dst = put(dst, i | i << 8 | i << 16, 4);
     for (i = 0; i < h; i++, dst += stride) {   /* positive height: last row first */
-        memcpy(dst, pix + (h - 1 - i) * w, w);
+        for (x = 0; x < w; x++)
+            dst[x] = eye_pixel((int)x - (int)w / 2, (int)(h - 1 - i) - (int)h / 2, overlay);
         memset(dst + w, 0, stride - w);
     }
 }
 
 /* ---- capture ---- */
 
-static void measure_quality(IrisImageQualityInfo *q, const Eye *e, const uint8_t *pix, int w, int h)
+/* Read off the circles (a plain disc has no texture); score: the iris radius the pupil leaves. */
+static void measure_quality(IrisImageQualityInfo *q)
 {
-    double sum[3] = { 0 }, iris_sq = 0, mean, var;       /* iris, pupil, sclera */
-    long count[3] = { 0 }, ring = 0;
-    int x, y, v;
-    for (y = 0; y < h; y++) {
-        for (x = 0; x < w; x++) {
-            float dx = x - e->cx, dy = y - e->cy, d2 = dx * dx + dy * dy;
-            float p2 = (x - e->px) * (x - e->px) + (y - e->py) * (y - e->py);
-            int open = opening(e, dx, dy) > 2.0f, part = -1;
-            if (d2 < e->iris_r * e->iris_r && p2 > e->pupil_r * e->pupil_r)
-                ring++, part = open ? 0 : -1;
-            else if (p2 < (e->pupil_r - 8) * (e->pupil_r - 8))
-                part = 1;
-            else if (open && d2 > (e->iris_r + 10) * (e->iris_r + 10))
-                part = 2;
-            if (part < 0)
-                continue;
-            v = pix[y * w + x];
-            count[part]++;
-            sum[part] += v;
-            iris_sq += part == 0 ? (double)v * v : 0;
-        }
-    }
-    for (x = 0; x < 3; x++)
-        sum[x] = count[x] ? sum[x] / count[x] : 0;        /* now the means */
-    mean = sum[0];
-    var = count[0] ? iris_sq / count[0] - mean * mean : 0;
-    q->IrisRadius = (uint32_t)(e->iris_r + 0.5f);
-    q->IrisCenterX = (uint32_t)(e->cx + 0.5f);
-    q->IrisCenterY = (uint32_t)(e->cy + 0.5f);
-    q->IrisPercentVisible = ring ? (uint32_t)(100 * count[0] / ring) : 0;
-    q->IrisAverageIntensity = (uint32_t)(mean + 0.5);
-    q->PupilRadius = (uint32_t)(e->pupil_r + 0.5f);
-    q->PupilCenterX = (uint32_t)(e->px + 0.5f);
-    q->PupilCenterY = (uint32_t)(e->py + 0.5f);
-    q->FocusValue = focus_value(e);
-    q->ExpectedIrisDiameter = 2 * q->IrisRadius;
-    q->IrisScleraContrast = (float)(100 * (sum[2] - mean) / (sum[2] + mean + 1));
-    q->IrisPupilContrast = (float)(100 * (mean - sum[1]) / (mean + sum[1] + 1));
-    q->IrisTextureEnergy = sqrt_f((float)var);
-    q->IrisQualityScore = clampf(60.0f + 0.15f * q->IrisPercentVisible + 0.15f * q->FocusValue, 0, 100);
+    q->IrisRadius = IRIS_R;
+    q->PupilRadius = PUPIL_R;
+    q->IrisCenterX = q->PupilCenterX = IMAGE_W / 2;
+    q->IrisCenterY = q->PupilCenterY = IMAGE_H / 2;
+    q->IrisPercentVisible = 100;
+    q->IrisAverageIntensity = IRIS_GREY;
+    q->FocusValue = 100;
+    q->ExpectedIrisDiameter = 2 * IRIS_R;
+    q->IrisScleraContrast = 100.0f * (GROUND_GREY - IRIS_GREY) / (GROUND_GREY + IRIS_GREY);
+    q->IrisPupilContrast = 100.0f * (IRIS_GREY - PUPIL_GREY) / (IRIS_GREY + PUPIL_GREY);
+    q->IrisQualityScore = 100.0f * (IRIS_R - PUPIL_R) / IRIS_R;
 }
 
 static void fail_eye(IrisImageFromCamera *cam, IrisImageQualityInfo *q)
@@ -342,48 +195,36 @@ static void fail_eye(IrisImageFromCamera *cam, IrisImageQualityInfo *q)
 }
 
 /* Writes the final image, overlay and quality of one eye; leaves QUAL_NO_IRIS if it can't. */
-static void deliver_eye(int eye, IrisImageFromCamera *cam, IrisImageQualityInfo *q)
+static void deliver_eye(IrisImageFromCamera *cam, IrisImageQualityInfo *q)
 {
     uint32_t size = bmp_size(IMAGE_W, IMAGE_H);
-    uint8_t *pix;
-    Eye e;
     if (cam == NULL || cam->Image == NULL || cam->ImageBufferSize < (int32_t)size)
         return;
-    if ((pix = malloc(IMAGE_W * IMAGE_H)) == NULL)
-        return;
-    setup_eye(&e, eye, IMAGE_W, IMAGE_H, 1.0f, 0);
-    render_eye(pix, IMAGE_W, IMAGE_H, &e);
-    write_bmp(cam->Image, pix, IMAGE_W, IMAGE_H);
+    write_bmp(cam->Image, IMAGE_W, IMAGE_H, 0);
     cam->ReturnedImageSize = (int32_t)size;
     if (q != NULL)
-        measure_quality(q, &e, pix, IMAGE_W, IMAGE_H);
+        measure_quality(q);
     if (cam->Overlay != NULL && cam->OverlayBufferSize >= (int32_t)size) {
-        draw_circle(pix, IMAGE_W, IMAGE_H, e.cx, e.cy, e.iris_r);
-        draw_circle(pix, IMAGE_W, IMAGE_H, e.px, e.py, e.pupil_r);
-        write_bmp(cam->Overlay, pix, IMAGE_W, IMAGE_H);
+        write_bmp(cam->Overlay, IMAGE_W, IMAGE_H, 1);
         cam->ReturnedOverlaySize = (int32_t)size;
     }
     cam->ErrorCode = QUAL_IRIS_OK;
-    free(pix);
 }
 
 /* Streams the live frames; returns early on cancel, unplugging or timeout. */
 static int run_live_video(uint32_t timeout_ms, int which_eye)
 {
     uint32_t frames = env_number("MOBILEEYES_CAPTURE_FRAMES", 20), size = bmp_size(LIVE_W, LIVE_H), i;
-    uint8_t *pix = malloc(LIVE_W * LIVE_H), *bmp = malloc(size);
+    uint8_t *bmp = malloc(size);
     long start = now_ms();
-    int rc = pix && bmp ? RC_SUCCESS : RC_CAMERA_ERROR, canceled;
+    int rc = bmp ? RC_SUCCESS : RC_CAMERA_ERROR, canceled;
+    if (bmp != NULL)
+        write_bmp(bmp, LIVE_W, LIVE_H, 0);
     for (i = 0; rc == RC_SUCCESS && i < frames; i++) {
         int eye = which_eye == EYE_BOTH ? (i % 2 ? EYE_LEFT : EYE_RIGHT) : which_eye;
         struct timespec pause = { 0, FRAME_MS * 1000000L };
-        IrisCaptureState state;
+        IrisCaptureState state = { eye, 100, 1, i, frames, QUAL_IRIS_OK };
         LiveVideoCallback callback;
-        Eye e;
-        setup_eye(&e, eye, LIVE_W, LIVE_H, (float)(i + 1) / frames, (int)i);
-        render_eye(pix, LIVE_W, LIVE_H, &e);
-        write_bmp(bmp, pix, LIVE_W, LIVE_H);
-        state = (IrisCaptureState){ eye, focus_value(&e), 1, i, frames, QUAL_IRIS_OK };
         pthread_mutex_lock(&lock);
         callback = live_callback;
         pthread_mutex_unlock(&lock);
@@ -400,7 +241,6 @@ static int run_live_video(uint32_t timeout_ms, int which_eye)
         else if (now_ms() - start > (long)timeout_ms)
             rc = RC_TIMEOUT;
     }
-    free(pix);
     free(bmp);
     return rc;
 }
@@ -429,9 +269,9 @@ int DualIrisImageCaptureQuality(uint32_t timeout_ms, int purpose, int which_eye,
         return rc;
     rc = run_live_video(timeout_ms, which_eye);
     if (rc == RC_SUCCESS && which_eye != EYE_LEFT)
-        deliver_eye(EYE_RIGHT, right, right_q);
+        deliver_eye(right, right_q);
     if (rc == RC_SUCCESS && which_eye != EYE_RIGHT)
-        deliver_eye(EYE_LEFT, left, left_q);
+        deliver_eye(left, left_q);
     pthread_mutex_lock(&lock);
     capturing = 0;
     pthread_mutex_unlock(&lock);
