@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Peltevel.Gov.OBBERIA.EC.Entities;
 using Peltevel.Gov.OBBERIA.EC.Messages;
 using Peltevel.Gov.OBBERIA.EC.SocketAgents;
@@ -155,6 +156,29 @@ namespace MobileEyesVDM.Tests
                 Assert.Equal(data, received.BiometricSample.Data);
                 Assert.Equal(ReturnValueCode.Failure, received.Return.ReturnValue);
                 Assert.Equal(FailureReasonCode.AlreadyStopped, received.Return.FailureReason);
+
+                // A reply that does not decode raises no response.
+                received = null;
+                agent.SendRequest(Request(MessageType.MdmRequestSample, "sample-2", new BERRequest { RequestId = "sample-2" }.Serialize()));
+                peer.Client.Receive(buffer);
+                peer.Send(new byte[] { 0x30, 0x03, 0x80, 0x01, (byte)'x' });
+                Thread.Sleep(500);
+                Assert.Null(received);
+            }
+        }
+
+        [Fact]
+        public void ALivePreviewReturnsWhenThePeerCloses()
+        {
+            using (var peer = new LoopbackPeer())
+            {
+                var agent = new VideoSocketAgent("127.0.0.1", peer.Port);
+                var request = new BERRequest { RequestId = "live-1", RequestCode = BERRequestCode.NextFrame };
+                var sent = new Thread(() => agent.SendRequest(Request(MessageType.MdmRequestLivePreview, request.RequestId, request.Serialize()))) { IsBackground = true };
+                sent.Start();
+                peer.Client.Receive(new byte[256]);
+                peer.Client.Shutdown(SocketShutdown.Send);
+                Assert.True(sent.Join(5000));
             }
         }
 
@@ -171,6 +195,14 @@ namespace MobileEyesVDM.Tests
             var agent = new XmlSocketAgent("127.0.0.1", ClosedPort());
             var exception = Assert.Throws<SocketAgentException>(() => agent.SendRequest(Request(MessageType.DeviceSubscriptionRequest, "x", Xml(new DeviceCommandRequest { RequestId = "x" }))));
             Assert.Equal(AgentExceptionType.Connection, exception.Type);
+
+            // With no port to try, every call reports the connection, not only the first.
+            var noPorts = new DeviceManagerSocketAgent("127.0.0.1", new List<int>());
+            for (int call = 0; call < 2; call++)
+            {
+                exception = Assert.Throws<SocketAgentException>(() => noPorts.SendRequest(Request(MessageType.ClientCommandRequest, "n", Xml(new ClientCommandRequest { RequestId = "n" }))));
+                Assert.Equal(AgentExceptionType.Connection, exception.Type);
+            }
         }
 
         [Fact]

@@ -168,8 +168,11 @@ namespace MobileEyesVDM.Tests
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             // Under mono-service the status goes to logs beside mono-service.exe, in Mono's own folder.
             string status = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "logs", "MobileEyesVDMStatus");
-            Directory.CreateDirectory(Path.GetDirectoryName(status));
-            File.Delete(status);
+            // The service makes that folder when it is missing.
+            if (Directory.Exists(Path.GetDirectoryName(status)))
+            {
+                Directory.Delete(Path.GetDirectoryName(status), true);
+            }
             string lockFile = Path.Combine(Path.GetTempPath(), "vdm-" + Guid.NewGuid().ToString("N") + ".lock");
             Func<string> statusText = () => File.Exists(status) ? File.ReadAllText(status) : string.Empty;
 

@@ -81,8 +81,8 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
 
         /// <summary>
         /// With an empty list the port search does nothing, so Connect leaves _IsConnectSuccessful
-        /// false and SendRequest then throws a connection exception. The list is kept by reference,
-        /// not copied.
+        /// false and SendRequest then throws a connection exception, on every call. The list is
+        /// kept by reference, not copied.
         /// </summary>
         public BaseSocketAgent(string serverName, List<int> portNumbers)
         {
@@ -95,6 +95,8 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
         {
             try
             {
+                // Each attempt starts as a failure; only a connect that goes through sets it true.
+                _IsConnectSuccessful = false;
                 if (!_IsPortIdentified)
                 {
                     IdentifyPortAndConnect();
@@ -104,6 +106,11 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
                     // Once a port has been found, only that port is reused; a refusal here is
                     // logged and not retried on the other candidates.
                     _RemoteEndpoint = GetRemoteEndpoint(_ServerName, _PortNumber);
+                    // The dropped or failed socket this one replaces is closed first.
+                    if (_Socket != null)
+                    {
+                        _Socket.Close();
+                    }
                     _Socket = new Socket(_RemoteEndpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                     // Kernel buffers are matched to the read buffer size so one receive can take a
                     // full buffer.
@@ -157,6 +164,8 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
             }
             catch (SocketException soketException)
             {
+                // Shutdown fails on a reset or dropped connection; the socket is closed anyway.
+                _Socket.Close();
                 TraceLogger.Log(string.Format("Error wile disconnecting to socket Server:{0} ,Port:{1}, Exception:{2}, {3}", _ServerName, _PortNumber, soketException.Message, soketException.StackTrace), _TraceCategoryName,
                       Common.Exit.ToString());
                 return false;
@@ -176,8 +185,8 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
                 Connect();
                 if (!_IsConnectSuccessful)
                 {
-                    // The flag is put back to true before throwing so the next call does not see a
-                    // stale failure; the throw itself reports this attempt.
+                    // The flag is put back to true before throwing; Connect clears it again at its
+                    // start, so the next call reports its own attempt.
                     _IsConnectSuccessful = true;
                     throw new SocketAgentException(_ServerName, _PortNumber, AgentExceptionType.Connection);
                 }
@@ -209,14 +218,17 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
             }
 
             // For live preview the caller waits here until ReadCallback signals, either on a
-            // complete message for video agents, on a closed socket, or on a read error for video
-            // agents.
+            // complete message for video agents, on a closed socket or stream, or on a read error
+            // for video agents.
             if (message.MessageType == MessageType.MdmRequestLivePreview && _Socket != null)
             {
+                // The send's event is done with; the read gets its own, freed once signalled.
+                socketState.ThreadNotifyingEvent.Close();
                 socketState.ThreadNotifyingEvent = new ManualResetEvent(false);
                 socketState.ThreadNotifyingEvent.Reset();
                 _Socket.BeginReceive(socketState.ReadBuffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), socketState);
                 socketState.ThreadNotifyingEvent.WaitOne();
+                socketState.ThreadNotifyingEvent.Close();
             }
             else
             {
@@ -304,8 +316,8 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
                     return;
                 }
 
-                // Zero bytes means the peer closed the stream, so no new read is posted and the
-                // receive loop ends here.
+                // Zero bytes means the peer closed the stream, so no new read is posted, the waiter
+                // is released and the receive loop ends here.
                 if (bytesRead > 0)
                 {
                     byte[] messageBytes = null;
@@ -335,6 +347,10 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
                     {
                         socketState.Socket.BeginReceive(socketState.ReadBuffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), socketState);
                     }
+                }
+                else if (socketState.ThreadNotifyingEvent != null)
+                {
+                    socketState.ThreadNotifyingEvent.Set();
                 }
             }
             catch (Exception exception)
@@ -398,6 +414,7 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
                 }
                 catch (SocketException soketException)
                 {
+                    _Socket.Close();
                     // Only ConnectionRefused means "nothing listening here, try the next port";
                     // other errors such as a timeout or unreachable host abort the whole search.
                     if (soketException.SocketErrorCode == SocketError.ConnectionRefused)

@@ -115,8 +115,8 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
             // Start with an empty string.
             string message = string.Empty;
             // Every failure, whether in decoding, deserializing or inside a subscriber's handler,
-            // is caught and only logged, so a bad message never escapes to the receive loop and no
-            // event is raised for it. Only the stack trace is logged, not the exception message.
+            // is caught and only logged, with its message and stack trace, as an error, so a bad
+            // message never escapes to the receive loop and no event is raised for it.
             try
             {
                 // Convert message bytes to string.
@@ -215,11 +215,9 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
             }
             catch (Exception exp)
             {
-                // The same Information category as the success log is used here, so errors are
-                // only told apart by their text.
                 TraceLogger.Log(
-                   string.Format("Error while processing XML message Exception:{0} in DeviceManagerSocketAgent.ProcessMessage()",
-                                  exp.StackTrace), _TraceCategoryName, Common.Information.ToString());
+                   string.Format("Error while processing XML message Exception:{0}, {1} in DeviceManagerSocketAgent.ProcessMessage()",
+                                  exp.Message, exp.StackTrace), _TraceCategoryName, Common.Error.ToString());
             }
         }
         #endregion

@@ -53,13 +53,14 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
         protected override void ProcessMessage(byte[] messageBytes)
         {
             // Any deserialization or handler failure is caught and logged, so one bad BER message
-            // does not stop later ones. No event is raised for it.
+            // does not stop later ones. No event is raised for it, nor for a message that does not
+            // decode.
             try
             {
                 BERResponse response = new BERResponse();
-                // The bool that Deserialize returns is ignored here, unlike in the video agent.
-                // Correlation and the event still go ahead after a failed decode unless it throws.
-                response.Deserialize(messageBytes);
+                // As in the video agent, a message that does not decode is dropped before
+                // correlation and the event.
+                if (!response.Deserialize(messageBytes)) return;
                 // Correlation happens before the subscriber check, so a response is correlated
                 // even when nobody is listening.
                 CorrelationIDDictionary.Correlate(response.RequestId);
@@ -78,8 +79,8 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
             catch (Exception exp)
             {
                 TraceLogger.Log(
-                   string.Format("Error while processing Sample message Exception:{0} in SampleSocketAgent.ProcessMessage()",
-                                  exp.StackTrace), _TraceCategoryName, Common.Information.ToString());
+                   string.Format("Error while processing Sample message Exception:{0}, {1} in SampleSocketAgent.ProcessMessage()",
+                                  exp.Message, exp.StackTrace), _TraceCategoryName, Common.Error.ToString());
             }
         }
     }

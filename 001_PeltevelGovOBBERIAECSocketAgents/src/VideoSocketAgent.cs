@@ -74,8 +74,8 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
             catch (Exception exp)
             {
                 TraceLogger.Log(
-                   string.Format("Error while processing Sample message Exception:{0} in VideoSocketAgent.ProcessMessage()",
-                                  exp.StackTrace), _TraceCategoryName, Common.Information.ToString());
+                   string.Format("Error while processing Sample message Exception:{0}, {1} in VideoSocketAgent.ProcessMessage()",
+                                  exp.Message, exp.StackTrace), _TraceCategoryName, Common.Error.ToString());
             }
         }
     }

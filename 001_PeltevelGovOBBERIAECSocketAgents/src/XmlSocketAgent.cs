@@ -101,9 +101,9 @@ namespace Peltevel.Gov.OBBERIA.EC.SocketAgents
             catch (Exception exp)
             {
                 // Any failure here, including an exception thrown by a subscriber, is logged and
-                // swallowed so the receive loop keeps running; only the stack trace is written,
-                // not the message text.
-                TraceLogger.Log(String.Format("Error while processing XML message Exception:{0} in XMLSocketAgent.ProcessMessage()", exp.StackTrace), _TraceCategoryName, Utilities.Common.Info.ToString());
+                // swallowed so the receive loop keeps running; its message and stack trace are
+                // logged as an error.
+                TraceLogger.Log(String.Format("Error while processing XML message Exception:{0}, {1} in XMLSocketAgent.ProcessMessage()", exp.Message, exp.StackTrace), _TraceCategoryName, Utilities.Common.Error.ToString());
             }
         }
     }

@@ -186,8 +186,9 @@ namespace ALTELIO.MobileEyes.VDMService
 		}
 
 		/// <summary>
-		/// Overwrites logs\MobileEyesVDMStatus under the executable's folder. A failed write is
-		/// retried every 250 ms with no limit, so the caller blocks until it succeeds.
+		/// Overwrites logs\MobileEyesVDMStatus under the executable's folder, making the folder if
+		/// it is missing. A failed write is retried every 250 ms for 5 s, then given up and logged,
+		/// so a locked or unwritable file never holds the caller, such as OnStart, for good.
 		/// </summary>
 		private void statusChanged(String status)
 		{
@@ -201,15 +202,22 @@ namespace ALTELIO.MobileEyes.VDMService
 			// For example, "Started" becomes "L-1 MobileEyes VDM Service is Started".
 			VDMStatus = "L-1 MobileEyes VDM Service is "  + status;
 
+			int attempts = 0;
 			while (!doStatus)
 			{
 				try
 				{
+					Directory.CreateDirectory(dirName);
 					File.WriteAllText(file, VDMStatus);
 					doStatus = true;
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					if (++attempts == 20)
+					{
+						log.Error("statusChanged: cannot write " + file, ex);
+						return;
+					}
 					Thread.Sleep(250);
 				}
 			}

@@ -106,8 +106,9 @@ namespace ALTELIO.MobileEyes.VDMService
 		}
 
 		/// <summary>
-		/// Replaces an existing copy: stop it, delete it, then wait until it is gone so the base
-		/// install does not find the name still registered.
+		/// Replaces an existing copy: stop it, delete it, then wait up to 60 s until it is gone so
+		/// the base install does not find the name still registered. A copy that stays past that
+		/// makes the base install fail instead of waiting for ever.
 		/// </summary>
 		protected override void OnBeforeInstall(IDictionary savedState)
 		{
@@ -130,7 +131,8 @@ namespace ALTELIO.MobileEyes.VDMService
 			}
 
 			//wait ti the service is completely removed
-			while (hasService)
+			int waited = 0;
+			while (hasService && waited++ < 60)
 			{
 				Thread.Sleep(1000);
 				services = ServiceController.GetServices();

@@ -228,8 +228,9 @@ namespace libMobileEyes.Net
             info.Make = info2.Make;
             info.Model = info2.Model;
             info.SerialNumberMe = info2.SerialNumberMe;
-            // Copies up to the first zero byte and at most 16 bytes, widening each byte to a char.
-            // A null SerialNumberMex acts as empty in the concatenation.
+            // Copies up to the first zero byte and at most 16 bytes, widening each byte to a char,
+            // in place of any serial an earlier call left in info.
+            info.SerialNumberMex = string.Empty;
             for (int i = 0; (i < info2.SerialNumberMex.Length )&&(info2.SerialNumberMex[i] != 0); i++)
             {
                 info.SerialNumberMex += (char)info2.SerialNumberMex[i];
@@ -342,9 +343,9 @@ namespace libMobileEyes.Net
                 // The whole buffer is decoded, and ReturnedImageSize is not read.
                 if (LeftEye.ErrorCode != RME_Error.RC_BAD_IMAGE)
                 {
-                    // Decoding exceptions are swallowed. If the image decodes and the overlay does
-                    // not, Image is set and Overlay stays null. The streams stay open because a
-                    // Bitmap reads from its stream for its lifetime.
+                    // A decoding failure turns the eye's code into RC_BAD_IMAGE. If the image
+                    // decodes and the overlay does not, Image is set and Overlay stays null. The
+                    // streams stay open because a Bitmap reads from its stream for its lifetime.
                     try
                     {
                         LeftEye.Image = new Bitmap(new MemoryStream(leftIrisImage));
@@ -352,7 +353,7 @@ namespace libMobileEyes.Net
                     }
                     catch (Exception )
                     {
-
+                        LeftEye.ErrorCode = RME_Error.RC_BAD_IMAGE;
                     }
                 }
 
@@ -366,7 +367,7 @@ namespace libMobileEyes.Net
                     }
                     catch (Exception )
                     {
-                       
+                        RightEye.ErrorCode = RME_Error.RC_BAD_IMAGE;
                     }
                 }
             }
@@ -453,10 +454,10 @@ namespace libMobileEyes.Net
                 {
                     liveVideoFrame[index] = buffer[index];
                 }
-                // The Bitmap is not disposed here; the handler receives it.
-                Bitmap img = new Bitmap(new MemoryStream(liveVideoFrame));
+                // Made only for a handler, which receives it; it is not disposed here.
                 if (frameCallBack != null)
                 {
+                    Bitmap img = new Bitmap(new MemoryStream(liveVideoFrame));
                     frameCallBack(img, tempstate);
                 }
             }

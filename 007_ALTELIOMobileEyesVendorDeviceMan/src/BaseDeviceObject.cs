@@ -235,10 +235,11 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager
                                                            Message       = System.Text.Encoding.ASCII.GetBytes(MessageSerializer.Serialize(eventRequest))
                                                            };
 
+                // Reset before sending, so a reply that comes back at once is not erased.
+                _ThreadNotifyingEvent.Reset();
                 XmlSocketServer.Send(eventReqMessage);
 
                 //Change for ECEnrolServer asynchronous , wait for response after sending CaptureCompleteRequest Event
-                _ThreadNotifyingEvent.Reset();
                 // SendCaptureComplete holds _StateLock for up to 10 seconds here. Start, force and
                 // stop requests block until the capture-complete response sets the event or the
                 // wait times out. On timeout the sample buffer is cleared anyway, so a missing

@@ -6,11 +6,14 @@ namespace Peltevel.Gov.OBBERIA.EC.Sockets.Common.Readers
 
     public class XmlSocketReader: BaseSocketReader
     {
+        // One char per byte and back, so bytes above 127 come out as they went in.
+        private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
+
         public override byte[] ParseRequest(int bytesRead, SocketState state)
         {
             byte[] returnBuffer = null;
-            var synchronizedBuffer = Encoding.ASCII.GetString(state.ReadBuffer, 0, bytesRead);
-            var totalDataBuffer = Encoding.ASCII.GetString(state.TotalDataBuffer.ToArray());
+            var synchronizedBuffer = Latin1.GetString(state.ReadBuffer, 0, bytesRead);
+            var totalDataBuffer = Latin1.GetString(state.TotalDataBuffer.ToArray());
             var actualDataBuffer = totalDataBuffer + synchronizedBuffer;
 
             var rootNode = MessageUtility.GetRootNode(actualDataBuffer);
@@ -34,10 +37,10 @@ namespace Peltevel.Gov.OBBERIA.EC.Sockets.Common.Readers
                     totalDataBuffer +=actualDataBuffer.Substring(moveIndex);
                 }
 
-                returnBuffer = Encoding.ASCII.GetBytes(reqBuffer);
+                returnBuffer = Latin1.GetBytes(reqBuffer);
             }
 
-            state.TotalDataBuffer = Encoding.ASCII.GetBytes(totalDataBuffer).ToList();
+            state.TotalDataBuffer = Latin1.GetBytes(totalDataBuffer).ToList();
             return returnBuffer;
 
 

@@ -61,13 +61,13 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
 
             camera = new libMobileEyes.Net.libMobileEyes();
 
-            camera.RME_Initialize();
-
             connected = false;
 
-            // Subscribed after RME_Initialize, so only connect and disconnect changes reported
-            // after that point reach the handler.
+            // Subscribed before RME_Initialize, so a camera already plugged in, reported while the
+            // library initialises, reaches the handler too.
             camera.DeviceChangedHandler += camera_DeviceChangedHandler; // To handle connect/disconnect
+
+            camera.RME_Initialize();
         }
 
         // Handler called by device object when it is fully initialized to send the DEVICE_ARRIVAL event
@@ -276,8 +276,13 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
                 {
                     RightEyeQuality.ExpectedIrisDiameter = 0;
                     RightEyeQuality.FocusValue = 0;
-                    
-                    rightSample = CropImage(rightVideo);
+
+                    // Under the video lock, as in GetFrame, so the two never lock the same live
+                    // bitmap's bits at once.
+                    lock (thisLock)
+                    {
+                        rightSample = CropImage(rightVideo);
+                    }
                 }
 
                 if (leftImage.ErrorCode == RME_Error.RC_SUCCESS)
@@ -289,7 +294,10 @@ namespace ALTELIO.MobileEyes.VendorDeviceManager.Iris
                     LeftEyeQuality.ExpectedIrisDiameter = 0;
                     LeftEyeQuality.FocusValue = 0;
 
-                    leftSample = CropImage(leftVideo);
+                    lock (thisLock)
+                    {
+                        leftSample = CropImage(leftVideo);
+                    }
 
                 }
                 // If the user called stopCapture, the device may have been stopped already so do not attempt
